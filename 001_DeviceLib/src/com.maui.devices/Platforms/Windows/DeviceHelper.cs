@@ -1,0 +1,11 @@
+using Windows.Foundation;
+using Windows.Graphics.Display;
+
+namespace com.maui.devices
+{
+    public class PlatformClass1
+    {
+    }
+
+
+}

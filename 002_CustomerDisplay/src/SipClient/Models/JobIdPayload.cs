@@ -1,0 +1,6 @@
+namespace SipClient.Models;
+
+public sealed class JobIdPayload
+{
+    public string? jobId { get; set; }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace SipekPhoneSrv
+{
+    /* Класс возвращает результат из вызова */
+    public class SIPAPIResult
+    {
+        public Object reguest;
+        public SIPAPIResponse response = new SIPAPIResponse();
+    }
+}

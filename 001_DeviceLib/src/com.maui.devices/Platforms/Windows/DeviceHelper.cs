@@ -1,5 +1,4 @@
 using Windows.Foundation;
-using Windows.Graphics.Display;
 
 namespace com.maui.devices
 {

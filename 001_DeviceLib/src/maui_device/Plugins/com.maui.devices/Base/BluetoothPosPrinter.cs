@@ -1,4 +1,3 @@
-using com.maui.devices.Common;
 using com.maui.devices.models;
 using Microsoft.Extensions.Logging;
 using Microsoft.Maui.ApplicationModel;

@@ -96,9 +96,8 @@ namespace Plugin.BLE
             var d = (Device)device;
             lock (_gate)
             {
-                if (d.IsConnected) return Task.CompletedTask;
+                if (!d.IsConnected) _connected.Add(d);
                 d.IsConnected = true;
-                _connected.Add(d);
             }
             DeviceConnected?.Invoke(this, new DeviceEventArgs { Device = device });
             return Task.CompletedTask;

@@ -3,7 +3,7 @@ namespace Plugin.BLE.Abstractions
 {
     public enum BluetoothState { Unknown, On, Off }
 
-    public enum ScanMode { Balanced, LowLatency }
+    public enum ScanMode { LowLatency }
 
     public enum CharacteristicWriteType { WithResponse, WithoutResponse }
 

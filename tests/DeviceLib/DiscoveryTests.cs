@@ -15,7 +15,7 @@ public class DiscoveryTests
         Assert.Equal(["POS-80", "Office"], PrinterDiscovery.EnumerateSystemPrinters());
 
         DeviceLibEnv.Set("BLE_DEVICES", "PT-210=/dev/null;MTP-II=/dev/null");
-        CrossBluetoothLE.Current.Adapter.ScanTimeout = 200;
+        CrossBluetoothLE.Current.Adapter.ScanTimeout = 1000;
         Assert.Equal(["MTP-II", "PT-210"], (await PrinterDiscovery.EnumerateBluetoothDevicesAsync(100)).Order());
 
         Assert.Equal(SerialPort.GetPortNames(), PrinterDiscovery.EnumerateSerialPorts());

@@ -11,7 +11,8 @@ public class NetworkPrinterTests
 {
     private static (TcpListener, Printer) Listen(string host = "127.0.0.1")
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
+        // 监听打印机将解析到的地址（DNS 名取第一个地址）
+        var listener = new TcpListener(IPAddress.TryParse(host, out var ip) ? ip : Dns.GetHostAddresses(host)[0], 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         return (listener, new Printer { Category = (int)DeviceCategory.Network, Host = host, Port = port.ToString() });

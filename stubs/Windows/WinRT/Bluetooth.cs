@@ -103,7 +103,6 @@ namespace Windows.Networking.Sockets
 
     public enum SocketProtectionLevel
     {
-        PlainSocket,
         BluetoothEncryptionAllowNullAuthentication
     }
 

@@ -72,7 +72,8 @@ namespace SipekPhoneSrv
             {
                 options.EnableEndpointRouting = false;
             })
-            .SetCompatibilityVersion(CompatibilityVersion.Version_2_1);
+            .SetCompatibilityVersion(CompatibilityVersion.Version_2_1)
+            .AddJsonOptions(options => options.JsonSerializerOptions.IncludeFields = true);
 
             services.AddSingleton<ILogger, Logger>();
             services.AddCors();

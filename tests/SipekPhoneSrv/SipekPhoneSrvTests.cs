@@ -159,10 +159,18 @@ namespace Tests.SipekPhoneSrv
             File.WriteAllText(Settings, original.Replace("5060", $"{SipPort}").Replace("8080", $"{crmPort}"));
             _ = Task.Run(Crm);
             Main = new Service();
-            Server = Accept();
-            Wait.For(Server.Lines, "REGISTER");
-            Server.Send("OK");
-            Wait.For(Main.Out, "Application started");
+            try
+            {
+                Server = Accept();
+                Wait.For(Server.Lines, "REGISTER");
+                Server.Send("OK");
+                Wait.For(Main.Out, "Application started");
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         public Peer Accept() => new(sip.AcceptTcpClientAsync().WaitAsync(Wait.Timeout).Result);

@@ -1,0 +1,95 @@
+// Stand-in for MAUI's app hosting on Windows (MauiApp, MauiAppBuilder, MauiWinUIApplication) and WinUI's
+// Microsoft.UI.Xaml.Application: Application.Start runs the console host (ConsoleHost.cs) whose UI thread creates the
+// WinUI app, whose OnLaunched builds the MAUI app → the registered Application → CreateWindow → the window is opened.
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Hosting;
+
+namespace Microsoft.Maui.Hosting
+{
+    public interface IMauiHandlersCollection
+    {
+        IMauiHandlersCollection AddHandler(Type virtualView, Type handler);
+    }
+
+    public sealed class MauiAppBuilder : IMauiHandlersCollection
+    {
+        readonly Dictionary<Type, Type> _handlers = new();
+
+        public IServiceCollection Services { get; } = new ServiceCollection();
+
+        public MauiAppBuilder UseMauiApp<TApp>() where TApp : Microsoft.Maui.Controls.Application
+        {
+            Services.AddSingleton<Microsoft.Maui.Controls.Application, TApp>();
+            return this;
+        }
+
+        public MauiAppBuilder ConfigureMauiHandlers(Action<IMauiHandlersCollection> configure)
+        {
+            configure(this);
+            return this;
+        }
+
+        IMauiHandlersCollection IMauiHandlersCollection.AddHandler(Type virtualView, Type handler)
+        {
+            _handlers[virtualView] = handler;
+            return this;
+        }
+
+        public MauiApp Build()
+        {
+            Handlers.Registered.Clear();
+            foreach (var (view, handler) in _handlers) Handlers.Registered[view] = handler;
+            return new MauiApp(Services.BuildServiceProvider());
+        }
+    }
+
+    public sealed class MauiApp(IServiceProvider services) : IDisposable
+    {
+        public IServiceProvider Services { get; } = services;
+        public static MauiAppBuilder CreateBuilder() => new();
+        public void Dispose() => (Services as IDisposable)?.Dispose();
+    }
+}
+
+namespace Microsoft.Maui
+{
+    public abstract class MauiWinUIApplication : Microsoft.UI.Xaml.Application
+    {
+        protected abstract MauiApp CreateMauiApp();
+
+        public IServiceProvider? Services { get; private set; }
+
+        protected override void OnLaunched(Microsoft.UI.Xaml.LaunchActivatedEventArgs args)
+        {
+            var mauiApp = CreateMauiApp();
+            Services = mauiApp.Services;
+            mauiApp.Services.GetRequiredService<Microsoft.Maui.Controls.Application>().Launch();
+        }
+    }
+}
+
+namespace Microsoft.UI.Xaml
+{
+    public sealed class ApplicationInitializationCallbackParams { }
+
+    public sealed class LaunchActivatedEventArgs
+    {
+        public string Arguments { get; init; } = string.Empty;
+    }
+
+    public class Application
+    {
+        public Application() => Current = this;
+
+        public static Application? Current { get; private set; }
+
+        /// <summary>Runs the app on the calling thread (its UI thread) with the console host until Exit or stdin's end.</summary>
+        public static void Start(Action<ApplicationInitializationCallbackParams> callback) => ConsoleHost.RunConsole(callback);
+
+        protected virtual void OnLaunched(LaunchActivatedEventArgs args) { }
+
+        internal void Launch() => OnLaunched(new LaunchActivatedEventArgs { Arguments = string.Join(' ', Environment.GetCommandLineArgs().Skip(1)) });
+
+        public void Exit() => ConsoleHost.Running?.Exit();
+    }
+}

@@ -177,7 +177,7 @@ namespace Microsoft.Maui.Controls
         {
             var native = new Microsoft.UI.Xaml.Window { Title = Title ?? Page?.Title ?? string.Empty, Content = this };
             Handler = new PlatformHandler(native);
-            Microsoft.Maui.Hosting.Handlers.Connect(this);
+            Microsoft.Maui.Hosting.HandlerRegistry.Connect(this);
             native.Activate();
             (Page is Shell s ? s.CurrentPage : Page)?.SendAppearing();
         }

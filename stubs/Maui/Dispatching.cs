@@ -50,6 +50,7 @@ public sealed class UiThread : SynchronizationContext, IDispatcher
         Post(_ => start(), null);
         foreach (var (cb, state) in _queue.GetConsumingEnumerable())
         {
+            if (!IsRunning) break; // work queued behind Stop is dropped, as after a quit
             try { cb(state); }
             catch (Exception ex) { Console.Error.WriteLine("[UiThread] unhandled: " + ex); }
         }

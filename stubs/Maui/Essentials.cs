@@ -68,8 +68,22 @@ namespace Microsoft.Maui.ApplicationModel
 {
     public static class MainThread
     {
-        /// <summary>The UI thread's context, set by the host that runs one; unset = no UI thread, run inline.</summary>
-        internal static SynchronizationContext? Context { get; set; }
+        /// <summary>The console host's UI thread (Dispatching.cs) while an app runs; none = no UI thread, run inline.</summary>
+        internal static SynchronizationContext? Context => Microsoft.Maui.Dispatching.UiThread.Running;
+
+        public static bool IsMainThread => Context is null || SynchronizationContext.Current == Context;
+
+        public static Task InvokeOnMainThreadAsync(Func<Task> func)
+        {
+            if (IsMainThread) return func();
+            var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            Context!.Post(async _ =>
+            {
+                try { await func(); done.SetResult(); }
+                catch (Exception ex) { done.SetException(ex); }
+            }, null);
+            return done.Task;
+        }
 
         public static void BeginInvokeOnMainThread(Action action)
         {

@@ -37,8 +37,8 @@ namespace Microsoft.Maui.Hosting
 
         public MauiApp Build()
         {
-            Handlers.Registered.Clear();
-            foreach (var (view, handler) in _handlers) Handlers.Registered[view] = handler;
+            HandlerRegistry.Registered.Clear();
+            foreach (var (view, handler) in _handlers) HandlerRegistry.Registered[view] = handler;
             return new MauiApp(Services.BuildServiceProvider());
         }
     }

@@ -1,6 +1,6 @@
 // Stand-in for MAUI's WebView control and its Windows handler (Microsoft.Maui.Handlers.WebViewHandler): the handler's
 // platform view is the WebView2 stand-in of stubs/Windows; Source, navigation events and EvaluateJavaScriptAsync
-// are mapped to its CoreWebView2 as MAUI's WinUI handler does. Handlers.Connect gives a window's tree its handlers.
+// are mapped to its CoreWebView2 as MAUI's WinUI handler does. HandlerRegistry.Connect gives a window's tree its handlers.
 using Microsoft.Maui.Controls;
 using Microsoft.UI.Xaml.Controls;
 
@@ -120,7 +120,7 @@ namespace Microsoft.Maui.Handlers
 namespace Microsoft.Maui.Hosting
 {
     /// <summary>The handler types registered with ConfigureMauiHandlers (default: WebViewHandler for WebView).</summary>
-    public static class Handlers
+    public static class HandlerRegistry
     {
         internal static readonly Dictionary<Type, Type> Registered = new();
 

@@ -358,6 +358,7 @@ public sealed class WebViewJsBridge : IDisposable
     public delegate Task<object?> BridgeRequestHandler(BridgeRequest request);
     public IReadOnlyDictionary<string, BridgeRequestHandler> Handlers => _handlers;
 
+    [System.Runtime.CompilerServices.OverloadResolutionPriority(1)]
     public void RegisterHandler(string method, BridgeRequestHandler handler)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(method);

@@ -270,7 +270,7 @@ public sealed class CustomerDisplayService : IDisposable
                 return (CustomerDisplayState.Hidden, "no-display");
 
             var idleFallback = _options.SlideshowEnabled && _slideshowImages.Count > 0
-                ? CustomerDisplayState.Slideshow : CustomerDisplayState.Idle;
+                ? CustomerDisplayState.Idle : CustomerDisplayState.Welcome;
 
             if (!_shopShowPayInfo)
                 return (idleFallback, "shop-payinfo-off");
@@ -417,19 +417,19 @@ public sealed class CustomerDisplayService : IDisposable
         lock (_gate)
         {
             input = new CustomerDisplayStateInput(
-                SurfaceAvailable: _surface.IsAvailable,
-                EffectiveEnabled: _options.EffectiveEnabled,
-                DebugForceEnabled: _options.DebugForceEnabled,
-                DisplayId: _options.DisplayId,
+                Available: _surface.IsAvailable,
+                DeviceEnabled: _options.EffectiveEnabled,
+                DebugOverride: _options.DebugForceEnabled,
+                DeviceDisplayId: _options.DisplayId,
                 ShopShowPayInfo: _shopShowPayInfo,
                 ShopShowPayInfoReceived: _shopShowPayInfoReceived,
                 State: _state,
                 Reason: _reason,
-                SurfaceDisplays: _surface.Enumerate(),
-                CurrentDisplayId: _surface.CurrentDisplayId,
+                Displays: _surface.Enumerate(),
+                ResolvedDisplayId: _surface.CurrentDisplayId,
                 SlideshowFolder: _options.SlideshowFolder,
                 SlideshowEnabled: _options.SlideshowEnabled,
-                SlideshowCount: _slideshowImages.Count,
+                SlideshowImageCount: _slideshowImages.Count,
                 SlideshowIntervalSeconds: _options.SlideshowIntervalSeconds,
                 SlideshowShuffle: _options.SlideshowShuffle,
                 IdleDelaySeconds: _options.IdleDelaySeconds,

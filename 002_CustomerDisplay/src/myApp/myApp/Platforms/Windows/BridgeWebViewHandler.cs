@@ -22,11 +22,12 @@ public class BridgeWebViewHandler : WebViewHandler
         {
             Serilog.Log.Information($"[BridgeWebViewHandler] CoreWebView2 Initialization Completed args.{args}");
             webView.CoreWebView2.Settings.IsWebMessageEnabled = true;
+            (VirtualView as BridgeWebView)?.SetNativeWebView(webView.CoreWebView2);
             webView.CoreWebView2.WebMessageReceived += (sender, message) =>
             {
                 var json = message.TryGetWebMessageAsString();
                 Serilog.Log.Debug($"[BridgeWebViewHandler] WebMessageReceived: {json}");
-                (VirtualView as BridgeWebView)?.HandleSipMessage(json);
+                (VirtualView as BridgeWebView)?.RaiseMessageReceived(json);
             };
         };
 

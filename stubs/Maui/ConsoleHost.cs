@@ -143,7 +143,7 @@ public sealed class ConsoleHost : IDisposable
         if (e.StyleId != null) sb.Append(' ').Append(e.StyleId);
         var text = e switch
         {
-            Label l => l.Text, Button b => b.Text, Page p => p.Title, Window w => w.Title,
+            Label l => l.Text, Button b => b.Text, Page p => p.Title, Window w => w.Title ?? w.Page?.Title,
             Image i => i.Source?.ToString(), WebView v => v.Source?.ToString(), _ => null
         };
         if (!string.IsNullOrEmpty(text)) sb.Append(" \"").Append(text).Append('"');

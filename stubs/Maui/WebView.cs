@@ -52,8 +52,6 @@ namespace Microsoft.Maui.Controls
         internal void SendNavigating(WebNavigatingEventArgs e) => Navigating?.Invoke(this, e);
         internal void SendNavigated(WebNavigatedEventArgs e) => Navigated?.Invoke(this, e);
 
-        public void Reload() => (Handler?.PlatformView as WebView2)?.CoreWebView2?.Reload();
-
         /// <summary>As MAUI on Windows: the script runs in eval() within try/catch; "null" → null, quotes trimmed.</summary>
         public async Task<string?> EvaluateJavaScriptAsync(string script)
         {

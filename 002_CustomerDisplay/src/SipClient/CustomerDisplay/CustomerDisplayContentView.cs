@@ -144,7 +144,7 @@ public partial class CustomerDisplayContentView : ContentView, ICustomerDisplayV
         else
         {
             Log.Warning("[CustomerDisplay] 副屏页加载失败：Result={Result} Url={Url}", e.Result, e.Url);
-            ShowNative(CustomerDisplayState.Welcome, string.Empty, Array.Empty<string>(), 0);
+            if (!_native.IsVisible) ShowNative(CustomerDisplayState.Welcome, string.Empty, Array.Empty<string>(), 0);
         }
     }
 

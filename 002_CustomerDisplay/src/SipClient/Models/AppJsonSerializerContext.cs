@@ -10,6 +10,7 @@ namespace SipClient.Models
     [JsonSerializable(typeof(List<PrintJob>))]
     [JsonSerializable(typeof(PrintStatusNotification))]
     [JsonSerializable(typeof(JobIdPayload))]
+    [JsonSerializable(typeof(object))]
     public partial class AppJsonSerializerContext : JsonSerializerContext
     {
         // Wenn du Source-Generation nutzt, musst du diese Typen HIER registrieren.

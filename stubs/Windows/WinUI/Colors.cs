@@ -9,8 +9,6 @@ namespace Windows.UI
         public byte B;
 
         public static Color FromArgb(byte a, byte r, byte g, byte b) => new() { A = a, R = r, G = g, B = b };
-
-        public override string ToString() => $"#{A:X2}{R:X2}{G:X2}{B:X2}";
     }
 }
 
@@ -19,7 +17,5 @@ namespace Microsoft.UI
     public static class Colors
     {
         public static Windows.UI.Color White => Windows.UI.Color.FromArgb(255, 255, 255, 255);
-        public static Windows.UI.Color Black => Windows.UI.Color.FromArgb(255, 0, 0, 0);
-        public static Windows.UI.Color Transparent => Windows.UI.Color.FromArgb(0, 255, 255, 255);
     }
 }

@@ -1,11 +1,9 @@
 // Stand-in for WebView2's Microsoft.Web.WebView2.Core.CoreWebView2: no browser here; each document is a fresh Jint
 // engine (realm). A page for http(s)://HOST/... is the script $MAUI_WEBROOT/HOST.js; no such file = the host can't
-// be reached. about:/data: (NavigateToString) give an empty page; other schemes (app://...) only raise
-// NavigationStarting. The realm has window, console (printed as "[HOST] ..."), location.href, setTimeout/clearTimeout
+// be reached. about: gives an empty page; other schemes (app://...) only raise NavigationStarting. The realm has window, console (printed as "[HOST] ..."), location.href, setTimeout/clearTimeout
 // and window.chrome.webview (postMessage, addEventListener/removeEventListener('message')).
 // Threading: the SynchronizationContext current when the core is created is its UI thread: events, timers and
 // messages are posted there (no context = the thread pool); script calls from other threads are marshalled there.
-using System.Text.Json;
 using System.Text.RegularExpressions;
 using Jint;
 using Jint.Native;
@@ -29,7 +27,7 @@ namespace Microsoft.Web.WebView2.Core
                 { get: function () { return href(); }, set: function (v) { go(String(v)); }, enumerable: true });
               var listeners = [], timers = {}, seq = 0;
               window.chrome = { webview: {
-                postMessage: function (m) { var s = typeof m === 'string'; post(s ? m : JSON.stringify(m === undefined ? null : m), s); },
+                postMessage: function (m) { post(typeof m === 'string' ? m : JSON.stringify(m === undefined ? null : m)); },
                 addEventListener: function (t, f) { if (t === 'message' && typeof f === 'function' && listeners.indexOf(f) < 0) listeners.push(f); },
                 removeEventListener: function (t, f) { var i = listeners.indexOf(f); if (t === 'message' && i >= 0) listeners.splice(i, 1); }
               } };
@@ -42,8 +40,8 @@ namespace Microsoft.Web.WebView2.Core
               window.clearTimeout = function (id) { delete timers[id]; };
               return {
                 fire: function (id) { var f = timers[id]; delete timers[id]; if (f) f(); },
-                deliver: function (data, isJson) {
-                  var e = { type: 'message', data: isJson ? JSON.parse(data) : data };
+                deliver: function (data) {
+                  var e = { type: 'message', data: data };
                   listeners.slice().forEach(function (f) {
                     try { f.call(window.chrome.webview, e); } catch (x) { console.error('Uncaught', String(x)); }
                   });
@@ -57,10 +55,7 @@ namespace Microsoft.Web.WebView2.Core
         private readonly bool _hasContext;
         private readonly int _uiThread = Environment.CurrentManagedThreadId;
         private readonly object _gate = new();
-        private readonly List<string> _onDocumentCreated = new();
         private Page _page;
-        private ulong _navigationId;
-        private bool _closed;
 
         internal CoreWebView2()
         {
@@ -83,21 +78,6 @@ namespace Microsoft.Web.WebView2.Core
             Post(() => Load(uri, parsed));
         }
 
-        /// <summary>An empty page: markup isn't rendered or run here.</summary>
-        public void NavigateToString(string htmlContent) =>
-            Navigate("data:text/html;charset=utf-8," + Uri.EscapeDataString(htmlContent));
-
-        public void Reload() => Navigate(Source);
-
-        public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript)
-        {
-            lock (_gate)
-            {
-                _onDocumentCreated.Add(javaScript);
-                return Task.FromResult(_onDocumentCreated.Count.ToString());
-            }
-        }
-
         /// <summary>Runs the script in the current document; the JSON of its completion value ("null" for undefined or an error).</summary>
         public Task<string> ExecuteScriptAsync(string javaScript)
         {
@@ -108,37 +88,30 @@ namespace Microsoft.Web.WebView2.Core
             return done.Task;
         }
 
-        public void PostWebMessageAsString(string webMessageAsString) => Deliver(webMessageAsString, false);
-
-        public void PostWebMessageAsJson(string webMessageAsJson) => Deliver(webMessageAsJson, true);
-
-        internal void Close() => _closed = true;
-
-        private static bool HasScheme(string uri) => Regex.IsMatch(uri, "^[A-Za-z][A-Za-z0-9+.-]*:");
-
-        private void Deliver(string message, bool isJson)
+        public void PostWebMessageAsString(string webMessageAsString)
         {
             if (!Settings.IsWebMessageEnabled) return;
             var page = _page;
-            Post(() => { if (_page == page) page.Deliver(message, isJson); });
+            Post(() => { if (_page == page) page.Deliver(webMessageAsString); });
         }
 
-        private void Post(Action action) => _ui.Post(_ => { if (!_closed) action(); }, null);
+        private static bool HasScheme(string uri) => Regex.IsMatch(uri, "^[A-Za-z][A-Za-z0-9+.-]*:");
+
+        private void Post(Action action) => _ui.Post(_ => action(), null);
 
         private void Load(string uri, Uri parsed)
         {
-            var starting = new CoreWebView2NavigationStartingEventArgs(uri, ++_navigationId);
+            var starting = new CoreWebView2NavigationStartingEventArgs(uri);
             NavigationStarting?.Invoke(this, starting);
             var scheme = parsed.Scheme.ToLowerInvariant();
-            if (starting.Cancel || _closed || scheme is not ("http" or "https" or "about" or "data")) return;
+            if (starting.Cancel || scheme is not ("http" or "https" or "about")) return;
 
             var root = Environment.GetEnvironmentVariable("MAUI_WEBROOT");
             var file = scheme.StartsWith("http") && !string.IsNullOrEmpty(root) ? Path.Combine(root, parsed.Host + ".js") : null;
-            var ok = scheme is "about" or "data" || File.Exists(file);
+            var ok = scheme is "about" || File.Exists(file);
             Source = uri;
             _page = new Page(this, scheme.StartsWith("http") ? parsed.Host : "about:blank", ok ? file : null);
-            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(ok,
-                ok ? CoreWebView2WebErrorStatus.Unknown : CoreWebView2WebErrorStatus.HostNameNotResolved, starting.NavigationId));
+            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(ok));
         }
 
         /// <summary>One document: its own Jint realm, its timers and message listeners.</summary>
@@ -158,9 +131,8 @@ namespace Microsoft.Web.WebView2.Core
                     _engine.SetValue("window", _engine.Global);
                     _api = _engine.Invoke(_engine.Evaluate(Bootstrap),
                         new Action<string, string>(Print), new Func<string>(() => core.Source), new Action<string>(Go),
-                        new Action<string, bool>(Posted), new Action<double, double>(Timer));
-                    foreach (var script in core._onDocumentCreated) Run(() => _engine.Evaluate(script));
-                    if (scriptFile is not null && core.Settings.IsScriptEnabled)
+                        new Action<string>(Posted), new Action<double, double>(Timer));
+                    if (scriptFile is not null)
                         Run(() => _engine.Evaluate(File.ReadAllText(scriptFile), Path.GetFileName(scriptFile)));
                 }
             }
@@ -179,9 +151,9 @@ namespace Microsoft.Web.WebView2.Core
                 }
             }
 
-            public void Deliver(string message, bool isJson)
+            public void Deliver(string message)
             {
-                lock (_core._gate) Run(() => _engine.Invoke(_api.Get("deliver"), message, isJson));
+                lock (_core._gate) Run(() => _engine.Invoke(_api.Get("deliver"), message));
             }
 
             private void Run(Action action)
@@ -204,11 +176,10 @@ namespace Microsoft.Web.WebView2.Core
                 ? href
                 : new Uri(new Uri(_core.Source), href).AbsoluteUri);
 
-            private void Posted(string message, bool isString)
+            private void Posted(string message)
             {
                 if (!_core.Settings.IsWebMessageEnabled) return;
-                var args = new CoreWebView2WebMessageReceivedEventArgs(_core.Source,
-                    isString ? JsonSerializer.Serialize(message) : message, isString ? message : null);
+                var args = new CoreWebView2WebMessageReceivedEventArgs(message);
                 _core.Post(() => _core.WebMessageReceived?.Invoke(_core, args));
             }
 
@@ -222,47 +193,31 @@ namespace Microsoft.Web.WebView2.Core
 
     public sealed class CoreWebView2Settings
     {
-        public bool IsScriptEnabled { get; set; } = true;
         public bool IsWebMessageEnabled { get; set; } = true;
-    }
-
-    public enum CoreWebView2WebErrorStatus
-    {
-        Unknown = 0,
-        CannotConnect = 12,
-        HostNameNotResolved = 13,
     }
 
     public sealed class CoreWebView2NavigationStartingEventArgs : EventArgs
     {
-        internal CoreWebView2NavigationStartingEventArgs(string uri, ulong navigationId) => (Uri, NavigationId) = (uri, navigationId);
+        internal CoreWebView2NavigationStartingEventArgs(string uri) => Uri = uri;
 
         public string Uri { get; }
-        public ulong NavigationId { get; }
         public bool Cancel { get; set; }
     }
 
     public sealed class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
-        internal CoreWebView2NavigationCompletedEventArgs(bool isSuccess, CoreWebView2WebErrorStatus status, ulong navigationId) =>
-            (IsSuccess, WebErrorStatus, NavigationId) = (isSuccess, status, navigationId);
+        internal CoreWebView2NavigationCompletedEventArgs(bool isSuccess) => IsSuccess = isSuccess;
 
         public bool IsSuccess { get; }
-        public CoreWebView2WebErrorStatus WebErrorStatus { get; }
-        public ulong NavigationId { get; }
     }
 
     public sealed class CoreWebView2WebMessageReceivedEventArgs : EventArgs
     {
-        private readonly string? _string;
+        private readonly string _message;
 
-        internal CoreWebView2WebMessageReceivedEventArgs(string source, string json, string? text) =>
-            (Source, WebMessageAsJson, _string) = (source, json, text);
-
-        public string Source { get; }
-        public string WebMessageAsJson { get; }
+        internal CoreWebView2WebMessageReceivedEventArgs(string message) => _message = message;
 
         /// <summary>The posted string; for a posted object, its JSON.</summary>
-        public string TryGetWebMessageAsString() => _string ?? WebMessageAsJson;
+        public string TryGetWebMessageAsString() => _message;
     }
 }

@@ -10,8 +10,6 @@ namespace Windows.Graphics
         public int Height;
 
         public RectInt32(int x, int y, int width, int height) => (X, Y, Width, Height) = (x, y, width, height);
-
-        public override string ToString() => $"{Width}x{Height}@({X},{Y})";
     }
 }
 
@@ -33,15 +31,12 @@ namespace Microsoft.UI.Windowing
         {
             DisplayId = new DisplayId(id);
             IsPrimary = id == 1;
-            OuterBounds = WorkArea = bounds;
+            OuterBounds = bounds;
         }
 
         public DisplayId DisplayId { get; }
         public bool IsPrimary { get; }
         public Windows.Graphics.RectInt32 OuterBounds { get; }
-        public Windows.Graphics.RectInt32 WorkArea { get; }
-
-        public static DisplayArea Primary => FindAll()[0];
 
         public static IReadOnlyList<DisplayArea> FindAll()
         {

@@ -7,30 +7,18 @@ namespace Windows.Storage
 {
     public sealed class StorageFolder
     {
-        internal StorageFolder(string path)
-        {
-            Path = path;
-            Name = System.IO.Path.GetFileName(path);
-        }
+        internal StorageFolder(string path) => Path = path;
 
         public string Path { get; }
-        public string Name { get; }
     }
 }
 
 namespace Windows.Storage.Pickers
 {
-    public enum PickerLocationId
-    {
-        DocumentsLibrary, ComputerFolder, Desktop, Downloads, HomeGroup, MusicLibrary, PicturesLibrary, VideosLibrary,
-        Objects3D, Unspecified,
-    }
-
     public sealed class FolderPicker : WinRT.Interop.IInitializeWithWindow
     {
         private IntPtr _owner;
 
-        public PickerLocationId SuggestedStartLocation { get; set; } = PickerLocationId.Unspecified;
         public IList<string> FileTypeFilter { get; } = new List<string>();
 
         void WinRT.Interop.IInitializeWithWindow.Initialize(IntPtr hwnd) => _owner = hwnd;

@@ -5,7 +5,6 @@ namespace Microsoft.UI.Xaml
     public class Window
     {
         private static long _nextHandle = 0x10000;
-        private bool _closed;
 
         internal IntPtr Handle { get; } = new(Interlocked.Add(ref _nextHandle, 4));
 
@@ -13,22 +12,9 @@ namespace Microsoft.UI.Xaml
         public object? Content { get; set; }
         public bool Visible { get; private set; }
 
-        public event EventHandler<WindowEventArgs>? Closed;
-
         public void Activate() => Visible = true;
 
-        public void Close()
-        {
-            Visible = false;
-            if (_closed) return;
-            _closed = true;
-            Closed?.Invoke(this, new WindowEventArgs());
-        }
-    }
-
-    public sealed class WindowEventArgs : EventArgs
-    {
-        public bool Handled { get; set; }
+        public void Close() => Visible = false;
     }
 }
 

@@ -44,23 +44,17 @@ namespace SipClient
                 return;
             }
 
-            using var printer = PrinterFactory.Create(printerData);
+            var printer = PrinterFactory.Create(printerData);
             if (printer == null)
             {
                 await _bridge.ReplyErrorByIdAsync(webView, request.Id ?? request.Method, $"dont found printer {printerData.Name}");
                 return;
             }
 
-            if (!await printer.ConnectAsync())
-            {
-                await _bridge.ReplyErrorByIdAsync(webView, request.Id ?? request.Method, $"connect printer failed {printerData.Name}");
-                return;
-            }
-
             byte[] dataBytes = Convert.FromBase64String(updateData);
             await printer.PrintAsync(dataBytes);
 
-            await _bridge.ReplyOkByIdAsync(webView, request.Id ?? request.Method, "\"Print job sent successfully\"");
+            await _bridge.ReplyOkByIdAsync(webView, request.Id ?? request.Method, "Print job sent successfully");
         }
     }
 }

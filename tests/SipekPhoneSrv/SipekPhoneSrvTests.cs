@@ -129,7 +129,7 @@ namespace Tests.SipekPhoneSrv
         [Fact]
         public void BadCallIdIsError400AndUnknownIdAnswersNoSession()
         {
-            Assert.Matches("\"errCode\":400,\"errText\":\".+\"", f.Main.Api("transfer", "{\"callID\":\"x\",\"transferNumber\":\"300\"}"));
+            Assert.Matches("\"errCode\":400,\"errText\":\".+\"", f.Main.Api("answer", "{\"sessionId\":\"x\"}"));
             Assert.Contains("\"sessionId\":\"-1\",\"errCode\":0", f.Main.Api("answer", "{\"sessionId\":999}"));
         }
 

@@ -15,13 +15,13 @@ namespace SipekPhoneSrv.Controllers
         public SIPAPIResponse UnRegister() => Execute(Program.synContext._unRegister, null);
 
         [HttpPost("call")]
-        public SIPAPIResponse Call([FromBody] SIPCall call) => Execute(Program.synContext._Call, call.CallingNumber);
+        public SIPAPIResponse Call([FromBody] SIPCall call) => Execute(Program.synContext._Call, call?.CallingNumber);
 
         [HttpPost("answer")]
-        public SIPAPIResponse Answer([FromBody] SIPCall call) => Execute(Program.synContext._CallAnswer, call.SessionId);
+        public SIPAPIResponse Answer([FromBody] SIPCall call) => Execute(Program.synContext._CallAnswer, call?.SessionId);
 
         [HttpPost("bye")]
-        public SIPAPIResponse Bye([FromBody] SIPCall call) => Execute(Program.synContext._CallBye, call.SessionId);
+        public SIPAPIResponse Bye([FromBody] SIPCall call) => Execute(Program.synContext._CallBye, call?.SessionId);
 
         [HttpPost("transfer")]
         public SIPAPIResponse Transfer([FromBody] InputParams inputParams) => Execute(Program.synContext._CallTransfer, inputParams);

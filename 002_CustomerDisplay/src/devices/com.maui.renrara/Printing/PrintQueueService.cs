@@ -543,7 +543,7 @@ public sealed class PrintQueueService : IDisposable
 		}
 		else
 		{
-			await NotifyAsync(job, "retrying", $"{reason}，将于{nextAt:HH:mm:ss}重试({attemptCount}/{maxAttempts})");
+			await NotifyAsync(job, "retrying", $"{reason}，将于{nextAt?.ToLocalTime():HH:mm:ss}重试({attemptCount}/{maxAttempts})");
 			_ = _signal.Release();
 		}
 	}

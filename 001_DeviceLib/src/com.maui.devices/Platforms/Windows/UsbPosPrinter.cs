@@ -136,15 +136,6 @@ namespace com.maui.devices
             OnConnected(this);
         }
 
-        /// <summary>
-        /// 引发连接断开事件
-        /// </summary>
-        protected void RaiseOnDisconnected(string reason)
-        {
-            Connected = false;
-            OnDisconnected?.Invoke(this, reason);
-        }
-
         /// <summary>输出调试日志</summary>
         protected void DebugMessage(string message)
         {

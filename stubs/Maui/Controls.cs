@@ -23,18 +23,10 @@ namespace Microsoft.Maui.Controls
 
     public abstract class Element : BindableObject
     {
-        internal IReadOnlyDictionary<string, object>? NameScope;
         public Element? Parent { get; internal set; }
         /// <summary>The x:Name the XAML gave it.</summary>
         public string? StyleId { get; set; }
         public IElementHandler? Handler { get; internal set; }
-
-        public object? FindByName(string name)
-        {
-            for (Element? e = this; e != null; e = e.Parent)
-                if (e.NameScope != null && e.NameScope.TryGetValue(name, out var found)) return found;
-            return null;
-        }
 
         internal virtual IEnumerable<Element> Kids() => [];
 
@@ -60,10 +52,9 @@ namespace Microsoft.Maui.Controls
         }
     }
 
-    public sealed class Easing(Func<double, double> f)
+    public sealed class Easing
     {
-        public static readonly Easing CubicOut = new(x => Math.Pow(x - 1, 3) + 1);
-        public double Ease(double v) => f(v);
+        public static readonly Easing CubicOut = new();
     }
 
     public abstract class View : VisualElement { }
@@ -119,9 +110,7 @@ namespace Microsoft.Maui.Controls
     public class Page : VisualElement
     {
         public string? Title { get; set; }
-        protected virtual void OnAppearing() { }
         protected virtual void OnDisappearing() { }
-        internal void SendAppearing() => OnAppearing();
         internal void SendDisappearing() => OnDisappearing();
     }
 
@@ -143,7 +132,6 @@ namespace Microsoft.Maui.Controls
     public class ShellContent : Element
     {
         Page? _page;
-        public string? Title { get; set; }
         public string? Route { get; set; }
         public DataTemplate? ContentTemplate { get; set; }
         internal Page? GetOrCreate(Shell shell)
@@ -162,7 +150,6 @@ namespace Microsoft.Maui.Controls
     public class Window : Element
     {
         Page? _page;
-        public Window() { }
         public Window(Page page) => Page = page;
         public Page? Page { get => _page; set => _page = Adopt(value); }
         public string? Title { get; set; }
@@ -179,7 +166,6 @@ namespace Microsoft.Maui.Controls
             Handler = new PlatformHandler(native);
             Microsoft.Maui.Hosting.HandlerRegistry.Connect(this);
             native.Activate();
-            (Page is Shell s ? s.CurrentPage : Page)?.SendAppearing();
         }
 
         internal void Destroy()

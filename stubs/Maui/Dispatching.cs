@@ -6,17 +6,13 @@ namespace Microsoft.Maui.Dispatching;
 
 public interface IDispatcher
 {
-    bool IsDispatchRequired { get; }
     bool Dispatch(Action action);
-    bool DispatchDelayed(TimeSpan delay, Action action);
     IDispatcherTimer CreateTimer();
 }
 
 public interface IDispatcherTimer
 {
     TimeSpan Interval { get; set; }
-    bool IsRepeating { get; set; }
-    bool IsRunning { get; }
     event EventHandler? Tick;
     void Start();
     void Stop();
@@ -86,15 +82,7 @@ public sealed class UiThread : SynchronizationContext, IDispatcher
 
     public Task<T> InvokeAsync<T>(Func<Task<T>> f) => InvokeAsync<Task<T>>(f).Unwrap();
 
-    public bool IsDispatchRequired => Thread.CurrentThread != _thread;
-
     public bool Dispatch(Action action) { Post(_ => action(), null); return IsRunning; }
-
-    public bool DispatchDelayed(TimeSpan delay, Action action)
-    {
-        _ = Task.Delay(delay).ContinueWith(_ => Dispatch(action), TaskScheduler.Default);
-        return IsRunning;
-    }
 
     public IDispatcherTimer CreateTimer() => new Timer(this);
 
@@ -102,20 +90,16 @@ public sealed class UiThread : SynchronizationContext, IDispatcher
     {
         System.Threading.Timer? _timer;
         public TimeSpan Interval { get; set; }
-        public bool IsRepeating { get; set; } = true;
-        public bool IsRunning => _timer != null;
         public event EventHandler? Tick;
 
         public void Start()
         {
             Stop();
-            var period = IsRepeating ? Interval : Timeout.InfiniteTimeSpan;
             _timer = new System.Threading.Timer(_ => ui.Dispatch(() =>
             {
                 if (_timer == null) return;
-                if (!IsRepeating) Stop();
                 Tick?.Invoke(this, EventArgs.Empty);
-            }), null, Interval, period);
+            }), null, Interval, Interval);
         }
 
         public void Stop()

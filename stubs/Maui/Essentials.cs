@@ -1,5 +1,6 @@
 // Stand-in for .NET MAUI Essentials (Preferences, FileSystem, MainThread, Permissions), not the product:
-// only the members DeviceLib calls. The MAUI host part of this stand-in comes with SipClient.
+// only the members DeviceLib and SipClient call (SipClient: FileSystem, Preferences, MainThread). The MAUI host part
+// of this stand-in comes with SipClient.
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -97,7 +98,6 @@ namespace Microsoft.Maui.ApplicationModel
     public enum PermissionStatus
     {
         Unknown,
-        Denied,
         Granted
     }
 

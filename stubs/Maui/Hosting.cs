@@ -43,11 +43,10 @@ namespace Microsoft.Maui.Hosting
         }
     }
 
-    public sealed class MauiApp(IServiceProvider services) : IDisposable
+    public sealed class MauiApp(IServiceProvider services)
     {
         public IServiceProvider Services { get; } = services;
         public static MauiAppBuilder CreateBuilder() => new();
-        public void Dispose() => (Services as IDisposable)?.Dispose();
     }
 }
 
@@ -57,12 +56,9 @@ namespace Microsoft.Maui
     {
         protected abstract MauiApp CreateMauiApp();
 
-        public IServiceProvider? Services { get; private set; }
-
         protected override void OnLaunched(Microsoft.UI.Xaml.LaunchActivatedEventArgs args)
         {
             var mauiApp = CreateMauiApp();
-            Services = mauiApp.Services;
             mauiApp.Services.GetRequiredService<Microsoft.Maui.Controls.Application>().Launch();
         }
     }
@@ -72,10 +68,7 @@ namespace Microsoft.UI.Xaml
 {
     public sealed class ApplicationInitializationCallbackParams { }
 
-    public sealed class LaunchActivatedEventArgs
-    {
-        public string Arguments { get; init; } = string.Empty;
-    }
+    public sealed class LaunchActivatedEventArgs { }
 
     public class Application
     {
@@ -88,7 +81,7 @@ namespace Microsoft.UI.Xaml
 
         protected virtual void OnLaunched(LaunchActivatedEventArgs args) { }
 
-        internal void Launch() => OnLaunched(new LaunchActivatedEventArgs { Arguments = string.Join(' ', Environment.GetCommandLineArgs().Skip(1)) });
+        internal void Launch() => OnLaunched(new LaunchActivatedEventArgs());
 
         public void Exit() => ConsoleHost.Running?.Exit();
     }

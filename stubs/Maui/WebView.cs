@@ -14,24 +14,19 @@ namespace Microsoft.Maui.Controls
         public override string ToString() => Url ?? string.Empty;
     }
 
-    public enum WebNavigationEvent { Back, Forward, NewPage, Refresh }
+    public enum WebNavigationResult { Success, Failure }
 
-    public enum WebNavigationResult { Success, Cancel, Timeout, Failure }
-
-    public class WebNavigationEventArgs(WebNavigationEvent navigationEvent, WebViewSource? source, string url) : EventArgs
+    public class WebNavigationEventArgs(string url) : EventArgs
     {
-        public WebNavigationEvent NavigationEvent { get; } = navigationEvent;
-        public WebViewSource? Source { get; } = source;
         public string Url { get; } = url;
     }
 
-    public class WebNavigatingEventArgs(WebNavigationEvent e, WebViewSource? source, string url) : WebNavigationEventArgs(e, source, url)
+    public class WebNavigatingEventArgs(string url) : WebNavigationEventArgs(url)
     {
         public bool Cancel { get; set; }
     }
 
-    public class WebNavigatedEventArgs(WebNavigationEvent e, WebViewSource? source, string url, WebNavigationResult result)
-        : WebNavigationEventArgs(e, source, url)
+    public class WebNavigatedEventArgs(string url, WebNavigationResult result) : WebNavigationEventArgs(url)
     {
         public WebNavigationResult Result { get; } = result;
     }
@@ -90,13 +85,12 @@ namespace Microsoft.Maui.Handlers
             var core = platform.CoreWebView2!;
             core.NavigationStarting += (_, e) =>
             {
-                var args = new WebNavigatingEventArgs(WebNavigationEvent.NewPage, VirtualView?.Source, e.Uri);
+                var args = new WebNavigatingEventArgs(e.Uri);
                 VirtualView?.SendNavigating(args);
                 e.Cancel = args.Cancel;
                 if (!args.Cancel) _url = e.Uri;
             };
-            core.NavigationCompleted += (_, e) => VirtualView?.SendNavigated(new WebNavigatedEventArgs(
-                WebNavigationEvent.NewPage, VirtualView?.Source, _url,
+            core.NavigationCompleted += (_, e) => VirtualView?.SendNavigated(new WebNavigatedEventArgs(_url,
                 e.IsSuccess ? WebNavigationResult.Success : WebNavigationResult.Failure));
             MapSource();
         }

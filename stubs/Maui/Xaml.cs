@@ -22,7 +22,6 @@ namespace Microsoft.Maui.Controls.Xaml
             var xml = Xaml.GetOrAdd(root.GetType(), Find);
             var names = new Dictionary<string, object>();
             Fill(root, xml, root, names);
-            if (root is Element e) e.NameScope = names;
             return names;
         }
 

@@ -7,10 +7,9 @@ namespace Plugin.BLE.Abstractions
 
     public enum CharacteristicWriteType { WithResponse, WithoutResponse }
 
-    public readonly struct ConnectParameters(bool autoConnect = false, bool forceBleTransport = false)
+    public readonly struct ConnectParameters
     {
-        public bool AutoConnect { get; } = autoConnect;
-        public bool ForceBleTransport { get; } = forceBleTransport;
+        public ConnectParameters(bool autoConnect = false, bool forceBleTransport = false) { }
     }
 }
 

@@ -30,9 +30,6 @@ namespace System
 {
     public static class WindowsRuntimeSystemExtensions
     {
-        public static Task AsTask(this IAsyncAction source, CancellationToken cancellationToken = default) =>
-            source.Task.WaitAsync(cancellationToken);
-
         public static Task<TResult> AsTask<TResult>(this IAsyncOperation<TResult> source, CancellationToken cancellationToken = default) =>
             source.Task.WaitAsync(cancellationToken);
 

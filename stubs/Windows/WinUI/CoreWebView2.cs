@@ -1,7 +1,7 @@
 // Stand-in for WebView2's Microsoft.Web.WebView2.Core.CoreWebView2: no browser here; each document is a fresh Jint
 // engine (realm). A page for http(s)://HOST/... is the script $MAUI_WEBROOT/HOST.js; no such file = the host can't
-// be reached. about: gives an empty page; other schemes (app://...) only raise NavigationStarting. The realm has window, console (printed as "[HOST] ..."), location.href, setTimeout/clearTimeout
-// and window.chrome.webview (postMessage, addEventListener/removeEventListener('message')).
+// be reached. about: gives an empty page; other schemes (app://...) only raise NavigationStarting. The realm has window, console (printed as "[HOST] ..."), location.href, setTimeout
+// and window.chrome.webview (postMessage, addEventListener('message')).
 // Threading: the SynchronizationContext current when the core is created is its UI thread: events, timers and
 // messages are posted there (no context = the thread pool); script calls from other threads are marshalled there.
 using System.Text.RegularExpressions;
@@ -21,15 +21,14 @@ namespace Microsoft.Web.WebView2.Core
                 return String(a);
               }
               function out(level) { return function () { log(level, Array.prototype.map.call(arguments, text).join(' ')); }; }
-              window.console = { log: out('log'), info: out('info'), debug: out('debug'), warn: out('warn'), error: out('error') };
+              window.console = { log: out('log'), warn: out('warn'), error: out('error') };
               window.location = { toString: function () { return href(); } };
               Object.defineProperty(window.location, 'href',
                 { get: function () { return href(); }, set: function (v) { go(String(v)); }, enumerable: true });
               var listeners = [], timers = {}, seq = 0;
               window.chrome = { webview: {
                 postMessage: function (m) { post(typeof m === 'string' ? m : JSON.stringify(m === undefined ? null : m)); },
-                addEventListener: function (t, f) { if (t === 'message' && typeof f === 'function' && listeners.indexOf(f) < 0) listeners.push(f); },
-                removeEventListener: function (t, f) { var i = listeners.indexOf(f); if (t === 'message' && i >= 0) listeners.splice(i, 1); }
+                addEventListener: function (t, f) { if (t === 'message' && typeof f === 'function' && listeners.indexOf(f) < 0) listeners.push(f); }
               } };
               window.setTimeout = function (f, ms) {
                 var id = ++seq, args = Array.prototype.slice.call(arguments, 2);
@@ -37,7 +36,6 @@ namespace Microsoft.Web.WebView2.Core
                 timer(id, Number(ms) || 0);
                 return id;
               };
-              window.clearTimeout = function (id) { delete timers[id]; };
               return {
                 fire: function (id) { var f = timers[id]; delete timers[id]; if (f) f(); },
                 deliver: function (data) {

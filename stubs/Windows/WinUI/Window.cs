@@ -10,11 +10,10 @@ namespace Microsoft.UI.Xaml
 
         public string Title { get; set; } = string.Empty;
         public object? Content { get; set; }
-        public bool Visible { get; private set; }
 
-        public void Activate() => Visible = true;
+        public void Activate() { }
 
-        public void Close() => Visible = false;
+        public void Close() { }
     }
 }
 

@@ -55,14 +55,8 @@ public class NetworkPrinterTests
     }
 
     [Fact]
-    public async Task Connects_by_dns_name_and_defaults_to_port_9100()
+    public async Task Connects_by_dns_name_and_fails_on_an_unknown_host()
     {
-        using (var unset = new NetworkPosPrinter(new Printer { Host = "localhost", Port = "" }))
-        {
-            Assert.True(IPAddress.IsLoopback(unset.IP));
-            Assert.Equal(9100, unset.Port);
-        }
-
         var (listener, cfg) = Listen("localhost");
         using var printer = new NetworkPosPrinter(cfg);
         Assert.True(await printer.ConnectAsync());

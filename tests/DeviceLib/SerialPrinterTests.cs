@@ -11,7 +11,6 @@ public class SerialPrinterTests
     [Fact]
     public async Task Prints_to_a_pty_named_by_host_at_the_default_baud()
     {
-        if (!File.Exists("/usr/bin/socat")) return; // .ci/run 安装 socat
         var dir = DeviceLibEnv.TempDir();
         // pty 的另一端写入文件，充当打印机
         using var socat = Process.Start(new ProcessStartInfo("socat", ["-u", $"pty,raw,echo=0,link={dir}/tty", $"CREATE:{dir}/out.bin"]))!;

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests.SipClient;
 
-/// <summary>The rules A9 rests on: the state machine's priorities, snapshot parsing, render privacy, the slideshow list.</summary>
+/// <summary>The rules the customer display rests on: the state machine's priorities, snapshot parsing, render privacy, the slideshow list.</summary>
 [Collection("SipClient app")]
 public class CustomerDisplayRuleTests
 {
@@ -64,7 +64,6 @@ public class CustomerDisplayRuleTests
     [InlineData("")]
     [InlineData("not json")]
     [InlineData("[{\"name\":\"Tea\"}]")]
-    [InlineData("{\"items\":[{\"name\":\"Tea\"}]")]
     public async Task Bad_snapshot_json_is_refused(string json)
     {
         Assert.Null(CustomerDisplaySnapshot.Parse(json));

@@ -6,7 +6,7 @@ using Xunit;
 namespace Tests.SipClient;
 
 /// <summary>
-/// A9 through the app: the main page's bridge (console lines calling <c>__mauiBridge.invoke</c>) → CustomerDisplayService →
+/// The customer display through the app: the main page's bridge (console lines calling <c>__mauiBridge.invoke</c>) → CustomerDisplayService →
 /// its window on the displays of MAUI_DISPLAYS; the display page is stubs/web/pos-display.example.js, whose console
 /// lines (captured from stdout) say which renders it received.
 /// </summary>
@@ -83,7 +83,7 @@ public class CustomerDisplayTests
         }
     }
 
-    // A9: enable → window on the secondary display, page ready → renders; config, order, thanks, slideshow, status, disable.
+    // Enable → window on the secondary display, page ready → renders; config, order, thanks, slideshow, status, disable.
     [Fact]
     public async Task Customer_display_follows_the_shop_on_the_secondary_display()
     {

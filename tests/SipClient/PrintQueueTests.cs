@@ -40,7 +40,7 @@ public class PrintQueueTests
         return q;
     }
 
-    // A5: print from the page → the bytes reach the network printer; the page gets queued → printing → succeeded.
+    // Print from the page → the bytes reach the network printer; the page gets queued → printing → succeeded.
     // Bad base64 is refused at once.
     [Fact]
     public async Task Print_reaches_the_network_printer_and_the_page_hears_each_status()
@@ -61,7 +61,7 @@ public class PrintQueueTests
             await Web.Invoke(run, "print", $"{{printer:{Web.Printer("K", port)},data:'%%%'}}"));
     }
 
-    // A6: a job that can't print is listed; retry makes a new job in its place; cancel removes it.
+    // A job that can't print is listed; retry makes a new job in its place; cancel removes it.
     [Fact]
     public async Task Queue_lists_retries_as_new_and_cancels()
     {

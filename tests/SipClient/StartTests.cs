@@ -6,7 +6,7 @@ namespace Tests.SipClient;
 [Collection("SipClient app")]
 public class StartTests
 {
-    // A1: the start joins App → AppShell → MainPage, keeps the screen on and writes the Serilog rolling log.
+    // The start joins App → AppShell → MainPage, keeps the screen on and writes the Serilog rolling log.
     [Fact]
     public async Task Start_opens_shell_with_main_page_logs_and_keeps_screen_on()
     {
@@ -29,7 +29,7 @@ public class StartTests
         Assert.Contains("=== Application Starting ===", Logged());
     }
 
-    // A2: consent on first start; documents overlay; Agree persists and loads the web app; later starts skip it.
+    // Consent on first start; documents overlay; Agree persists and loads the web app; later starts skip it.
     [Fact]
     public async Task Consent_documents_agree_persists_and_next_start_skips_it()
     {
@@ -69,7 +69,7 @@ public class StartTests
         Assert.False(File.Exists(Path.Combine(run.Data, "preferences.json")));
     }
 
-    // A3: the web app failing to load shows the maintenance view; Retry loads it again, and a page that loads shows.
+    // The web app failing to load shows the maintenance view; Retry loads it again, and a page that loads shows.
     [Fact]
     public async Task Failed_load_shows_maintenance_and_retry_loads_the_web_app()
     {

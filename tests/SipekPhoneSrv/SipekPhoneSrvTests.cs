@@ -22,7 +22,7 @@ namespace Tests.SipekPhoneSrv
         }
 
         [Fact]
-        public void S1_StartRegistersOnArgumentPortAndUnregistersAtExit()
+        public void StartRegistersOnArgumentPortAndUnregistersAtExit()
         {
             using var svc = new Service();
             var server = f.Accept();
@@ -36,7 +36,7 @@ namespace Tests.SipekPhoneSrv
         }
 
         [Fact]
-        public void S2_ApiAnswersAndHangsUp()
+        public void ApiAnswersAndHangsUp()
         {
             Invite("21", "5552");
             Assert.Contains("\"sessionId\":\"21\",\"errCode\":0", f.Main.Api("answer", "{\"sessionId\":21}"));
@@ -46,7 +46,7 @@ namespace Tests.SipekPhoneSrv
         }
 
         [Fact]
-        public void S3_IncomingCallGoesToCrmAndNotification()
+        public void IncomingCallGoesToCrmAndNotification()
         {
             f.Server.Send("INVITE 31 5553");
             Assert.Contains("\"CashID\":\"1\"", Wait.For(f.Posts, Ev("Invite", "31")));
@@ -55,7 +55,7 @@ namespace Tests.SipekPhoneSrv
         }
 
         [Fact]
-        public void S4_NotificationClicks()
+        public void NotificationClicks()
         {
             Invite("41", "5554");
             f.Main.Type("invite_41_5554");
@@ -74,7 +74,7 @@ namespace Tests.SipekPhoneSrv
         }
 
         [Fact]
-        public void S5_ByeAndCancelTerminate()
+        public void ByeAndCancelTerminate()
         {
             Invite("51", "5556");
             f.Server.Send("BYE 51");
@@ -87,7 +87,7 @@ namespace Tests.SipekPhoneSrv
         }
 
         [Fact]
-        public void S6_ReInviteIsAnswered()
+        public void ReInviteIsAnswered()
         {
             Invite("61", "5558");
             f.Server.Send("REINVITE 61");
@@ -97,7 +97,7 @@ namespace Tests.SipekPhoneSrv
         }
 
         [Fact]
-        public void S7_PlacedCallEventsGoToCrm()
+        public void PlacedCallEventsGoToCrm()
         {
             var response = f.Main.Api("call", "{\"callingNumber\":\"5559\"}");
             var id = Wait.For(f.Server.Lines, " 5559").Split(' ')[1];

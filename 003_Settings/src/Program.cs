@@ -61,7 +61,7 @@ namespace SipekPhoneSrv
             try
             {              
                 XmlDocument doc = new XmlDocument();
-                doc.Load("SipekPhoneSrv.exe.config");
+                doc.Load(System.IO.Path.Combine(AppContext.BaseDirectory, "SipekPhoneSrv.exe.config"));
                 XmlNode node = doc.DocumentElement.SelectSingleNode("appSettings/add[@key='APIPortCRM']");
 
                 iniParams.Port = Convert.ToInt32(node.Attributes["value"].Value);

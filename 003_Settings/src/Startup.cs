@@ -44,7 +44,7 @@ namespace SipekPhoneSrv
                     IsNeedThreeStepAuth = ini.ThreeStepAuth
                 };
 
-                Program.synContext.Ringing = ap.RingingFilename;
+                Program.synContext.Ringing = System.IO.Path.Combine(AppContext.BaseDirectory, ap.RingingFilename);
                 Program.synContext.CashID = cash.CashID;
                 Program.synContext.UseUI = ap.UseUI;
                 Program.synContext.AnswerURL = ap.AnswerURL;

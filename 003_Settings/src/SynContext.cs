@@ -107,7 +107,7 @@ namespace SipekPhoneSrv
 
         private string CallbackURL()
         {
-            if (!callbackAddress.Contains("http://",StringComparison.CurrentCultureIgnoreCase))
+            if (!callbackAddress.Contains("http://",StringComparison.CurrentCultureIgnoreCase) && !callbackAddress.Contains("https://",StringComparison.CurrentCultureIgnoreCase))
             {
                 return $"http://{callbackAddress}:{callbackPort}{callbackPath}";
             }
@@ -126,6 +126,7 @@ namespace SipekPhoneSrv
             {
                 cancelTokenSource = new CancellationTokenSource();
                 token = cancelTokenSource.Token;
+                var ringToken = token; // свой токен: следующий звонок заменит поле token
                 sound = new Task(() =>
                 {
                     using (var outputDevice = new WaveOutEvent())
@@ -133,7 +134,7 @@ namespace SipekPhoneSrv
                     {
                         outputDevice.Init(afr);
 
-                        while (!token.IsCancellationRequested)
+                        while (!ringToken.IsCancellationRequested)
                         {
                             if (outputDevice.PlaybackState == PlaybackState.Stopped)
                             {

@@ -36,6 +36,17 @@ namespace Tests.SipekPhoneSrv
         }
 
         [Fact]
+        public void StartWithoutArgumentTakesPortFromConfigBesideTheProgram()
+        {
+            using var svc = new Service(argument: false);
+            var server = f.Accept();
+            Wait.For(server.Lines, "REGISTER 100 secret");
+            server.Send("OK");
+            Wait.For(svc.Out, "Application started");
+            Assert.Equal("yes", svc.Get("testinvite"));
+        }
+
+        [Fact]
         public void ApiAnswersAndHangsUp()
         {
             Invite("21", "5552");
@@ -118,10 +129,17 @@ namespace Tests.SipekPhoneSrv
             Wait.For(svc.Out, "Application started");
             Assert.Matches("\"errCode\":400,\"errText\":\".+\"", svc.Api("call", "{\"callingNumber\":\"5560\"}"));
 
-            var register = $"{{\"hostSIP\":\"127.0.0.1\",\"portSIP\":\"{f.SipPort}\",\"userName\":\"u2\",\"password\":\"p2\"}}";
+            var crm = Service.Listen(); // CRM по https: ждём TLS-рукопожатие
+            var register = $"{{\"hostSIP\":\"127.0.0.1\",\"portSIP\":\"{f.SipPort}\",\"userName\":\"u2\",\"password\":\"p2\"," +
+                           $"\"hostCRM\":\"https://127.0.0.1\",\"portCRM\":\"{((System.Net.IPEndPoint)crm.LocalEndpoint).Port}\"}}";
             Assert.Contains("\"errCode\":0", svc.Api("register", register));
             var again = f.Accept();
             Wait.For(again.Lines, "REGISTER u2 p2");
+            again.Send("OK");
+            again.Send("INVITE 81 5562");
+            using (var client = crm.AcceptTcpClientAsync().WaitAsync(Wait.Timeout).Result)
+                Assert.Equal(0x16, client.GetStream().ReadByte());
+            crm.Stop();
             Assert.Contains("\"errCode\":0", svc.Api("unregister", ""));
             Wait.For(again.Lines, "UNREGISTER");
         }
@@ -224,18 +242,22 @@ namespace Tests.SipekPhoneSrv
     public sealed class Service : IDisposable
     {
         private static readonly HttpClient Http = new() { Timeout = Wait.Timeout };
+        private static readonly string Config = Path.Combine(AppContext.BaseDirectory, "SipekPhoneSrv.exe.config");
+        private readonly string original = File.ReadAllText(Config);
         private readonly int port;
         private readonly Process process;
         public readonly BlockingCollection<string> Out = new();
 
-        public Service()
+        /* argument: false — порт из SipekPhoneSrv.exe.config рядом с программой, запуск из другого каталога */
+        public Service(bool argument = true)
         {
             var free = Listen();
             port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            var info = new ProcessStartInfo("dotnet", ["SipekPhoneSrv.dll", $"{port}"])
+            if (!argument) File.WriteAllText(Config, original.Replace("\"5000\"", $"\"{port}\""));
+            var info = new ProcessStartInfo("dotnet", argument ? ["SipekPhoneSrv.dll", $"{port}"] : [Path.Combine(AppContext.BaseDirectory, "SipekPhoneSrv.dll")])
             {
-                WorkingDirectory = AppContext.BaseDirectory,
+                WorkingDirectory = argument ? AppContext.BaseDirectory : Path.GetTempPath(),
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true
             };
@@ -264,6 +286,7 @@ namespace Tests.SipekPhoneSrv
         public void Dispose()
         {
             if (!process.HasExited) process.Kill();
+            File.WriteAllText(Config, original);
         }
 
         [DllImport("libc")]

@@ -96,7 +96,8 @@ namespace Plugin.BLE
             var d = (Device)device;
             lock (_gate)
             {
-                if (!d.IsConnected) _connected.Add(d);
+                if (d.IsConnected) return Task.CompletedTask; // as Plugin.BLE: an already connected device raises nothing
+                _connected.Add(d);
                 d.IsConnected = true;
             }
             DeviceConnected?.Invoke(this, new DeviceEventArgs { Device = device });
@@ -124,6 +125,7 @@ namespace Plugin.BLE
         public string Name { get; } = name;
         internal string OutFile { get; } = file;
         internal volatile bool IsConnected;
+        public DeviceState State => IsConnected ? DeviceState.Connected : DeviceState.Disconnected;
         internal int Mtu { get; private set; } = 23;
 
         internal static IEnumerable<Device> FromEnvironment()

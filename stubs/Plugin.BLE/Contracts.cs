@@ -7,6 +7,8 @@ namespace Plugin.BLE.Abstractions
 
     public enum CharacteristicWriteType { WithResponse, WithoutResponse }
 
+    public enum DeviceState { Disconnected, Connected }
+
     public readonly struct ConnectParameters
     {
         public ConnectParameters(bool autoConnect = false, bool forceBleTransport = false) { }
@@ -66,6 +68,7 @@ namespace Plugin.BLE.Abstractions.Contracts
     public interface IDevice
     {
         string Name { get; }
+        DeviceState State { get; }
         Task<int> RequestMtuAsync(int requestValue);
         Task<IReadOnlyList<IService>> GetServicesAsync(CancellationToken cancellationToken = default);
     }

@@ -43,6 +43,31 @@ public class BluetoothPrinterTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => printer.PrintAsync([1]));
     }
 
+    // Printers sharing the adapter keep their own devices; a printer of a device already connected takes it over
+    // (the adapter raises nothing for a device already connected).
+    [Fact]
+    public async Task Printers_sharing_the_adapter_keep_their_own_devices()
+    {
+        var dir = DeviceLibEnv.TempDir();
+        DeviceLibEnv.Set("MAUI_APPDATA", dir);
+        DeviceLibEnv.Set("BLE_DEVICES", $"PT-210={dir}/a.bin;PT-300={dir}/b.bin");
+        BluetoothPosPrinter Printer(string name) => new(new Printer { Category = (int)DeviceCategory.Bluetooth, Host = name });
+        using var a = Printer("PT-210");
+        using var b = Printer("PT-300");
+        Assert.True(await a.ConnectAsync(new CancellationTokenSource(5000).Token));
+        Assert.True(await b.ConnectAsync(new CancellationTokenSource(5000).Token));
+        Assert.True(await a.PrintAsync([1]));
+        Assert.Equal([1], DeviceLibEnv.Read($"{dir}/a.bin"));
+
+        await b.DisconnectAsync();
+        Assert.True(a.Connected);
+
+        using var again = Printer("PT-210");
+        Assert.True(await again.ConnectAsync(new CancellationTokenSource(5000).Token));
+        Assert.True(await again.PrintAsync([2]));
+        Assert.Equal([1, 2], DeviceLibEnv.Read($"{dir}/a.bin"));
+    }
+
     [Fact]
     public async Task Port_names_the_characteristic_by_uuid_or_name()
     {

@@ -36,6 +36,17 @@ public class DeviceLibEnv
     }
 
     public static byte[] Read(string file) => File.Exists(file) ? File.ReadAllBytes(file) : [];
+
+    /// <summary>How many of this process's descriptors are open on the file (or on the device that a link names).</summary>
+    public static int OpenHandles(string path)
+    {
+        var target = new FileInfo(path).ResolveLinkTarget(true)?.FullName ?? Path.GetFullPath(path);
+        return Directory.GetFiles("/proc/self/fd").Count(fd =>
+        {
+            try { return new FileInfo(fd).LinkTarget == target; }
+            catch (IOException) { return false; }
+        });
+    }
 }
 
 /// <summary>Keeps what a driver logs.</summary>

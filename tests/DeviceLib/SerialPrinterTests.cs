@@ -22,6 +22,14 @@ public class SerialPrinterTests
             Assert.True(await printer.PrintAsync([[0x1b, 0x40], [0x41, 0x0a]], default));
             await DeviceLibEnv.Until(() => DeviceLibEnv.Read($"{dir}/out.bin").Length == 4);
             Assert.Equal([0x1b, 0x40, 0x41, 0x0a], DeviceLibEnv.Read($"{dir}/out.bin"));
+
+            // 同一实例重连：旧串口先关闭，释放后不留句柄
+            Assert.True(await printer.ConnectAsync());
+            Assert.True(await printer.PrintAsync([[0x42]], default));
+            await DeviceLibEnv.Until(() => DeviceLibEnv.Read($"{dir}/out.bin").Length == 5);
+            Assert.Equal(0x42, DeviceLibEnv.Read($"{dir}/out.bin")[^1]);
+            printer.Dispose();
+            Assert.Equal(0, DeviceLibEnv.OpenHandles($"{dir}/tty"));
         }
         finally
         {

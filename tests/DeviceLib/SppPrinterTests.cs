@@ -28,5 +28,13 @@ public class SppPrinterTests
         Assert.False(File.Exists($"{dir}/pro.bin"));
 
         Assert.False(await PrintToAsync("Nope"));
+
+        // 同一实例重连：旧连接先释放，释放后不留句柄
+        using (var printer = PrinterFactory.Create(new Printer { Category = (int)DeviceCategory.Bluetooth, Host = "TC58", Port = SppUuid })!)
+        {
+            Assert.True(await printer.ConnectAsync());
+            Assert.True(await printer.ConnectAsync());
+        }
+        Assert.Equal(0, DeviceLibEnv.OpenHandles($"{dir}/tc58.bin"));
     }
 }

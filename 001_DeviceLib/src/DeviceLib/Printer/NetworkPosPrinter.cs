@@ -152,6 +152,9 @@ namespace com.maui.devices.printer
 
             try
             {
+                // 重连：先停掉旧的接收循环并释放旧连接
+                await StopReceivingAsync();
+                CleanupConnection("重新连接");
                 _tcpClient = new TcpClient
                 {
                     // 设置发送超时
@@ -305,7 +308,8 @@ namespace com.maui.devices.printer
             }
             finally
             {
-                _writeLock.Release();
+                if (!_disposed)
+                    _writeLock.Release();
             }
         }
 
@@ -400,7 +404,8 @@ namespace com.maui.devices.printer
             }
             finally
             {
-                _writeLock.Release();
+                if (!_disposed)
+                    _writeLock.Release();
             }
         }
 

@@ -72,6 +72,7 @@ namespace com.maui.devices
                 }
 
                 var baud = int.TryParse(cfg.Port, out var p) && p > 0 ? p : DefaultBaudRate;
+                DisposePlatform(); // 重连：先关闭之前打开的串口
                 _serialPort = new SerialPort(portName, baud, Parity.None, 8, StopBits.One)
                 {
                     Handshake = Handshake.None,

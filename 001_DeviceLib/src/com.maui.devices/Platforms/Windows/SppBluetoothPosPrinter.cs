@@ -112,6 +112,7 @@ namespace com.maui.devices
                 }
 
                 DebugMessage($"找到 SPP 设备: {target.Name}，连接中...");
+                DisposePlatform(); // 重连：先释放之前的服务、套接字和写入器
                 _rfcommService = await RfcommDeviceService.FromIdAsync(target.Id);
                 if (_rfcommService == null)
                 {

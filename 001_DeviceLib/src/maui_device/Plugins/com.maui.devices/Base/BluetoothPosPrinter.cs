@@ -105,11 +105,15 @@ namespace com.maui.devices
             if (cfg != null)
                 _config = cfg;
 
-            if (Connected)
+            if (Connected && effectiveCfg.Host == _targetPrinter && effectiveCfg.Port == _targetCharacteristic)
             {
                 LogDebug("已连接，无需重复连接");
                 return true;
             }
+
+            // 已连接的是另一台打印机：先断开，再连接新目标
+            if (Connected)
+                await DisconnectAsync();
 
             // 提取连接参数
             _targetPrinter = effectiveCfg.Host;
@@ -149,7 +153,11 @@ namespace com.maui.devices
                         LogDebug($"从已知/已配对设备中找到目标: {knownDevice.Name}，直接连接...");
                         try
                         {
-                            await _adapter.ConnectToDeviceAsync(knownDevice, new ConnectParameters(autoConnect: false, forceBleTransport: true), cancellationToken: default);
+                            // 设备已在系统层连接时，适配器立即返回且不触发 DeviceConnected，由本实例直接接管
+                            if (knownDevice.State == DeviceState.Connected)
+                                OnDeviceConnected(_adapter, new DeviceEventArgs { Device = knownDevice });
+                            else
+                                await _adapter.ConnectToDeviceAsync(knownDevice, new ConnectParameters(autoConnect: false, forceBleTransport: true), cancellationToken: default);
                         }
                         catch (Exception ex)
                         {
@@ -264,7 +272,8 @@ namespace com.maui.devices
             }
             finally
             {
-                _writeLock.Release();
+                if (!_isDisposed)
+                    _writeLock.Release();
             }
         }
         // 批量打印任务
@@ -423,6 +432,10 @@ namespace com.maui.devices
 
         private async void OnDeviceConnected(object sender, DeviceEventArgs e)
         {
+            // 共享适配器上其他组件/实例连接的设备不是本打印机的目标，不接管
+            if (!string.IsNullOrWhiteSpace(_targetPrinter) && e.Device.Name != _targetPrinter)
+                return;
+
             LogDebug($"已连接到设备: {e.Device.Name}");
             Device = e.Device;
 
@@ -459,6 +472,10 @@ namespace com.maui.devices
 
         private void OnDeviceDisconnected(object sender, DeviceEventArgs e)
         {
+            // 共享适配器上其他设备的断开与本实例无关
+            if (!Equals(e.Device, Device))
+                return;
+
             // 设备主动断开连接
             LogDebug($"设备已断开: {e.Device.Name}");
             CleanupConnection("设备断开连接");
@@ -466,6 +483,9 @@ namespace com.maui.devices
 
         private void OnDeviceConnectionLost(object sender, DeviceErrorEventArgs e)
         {
+            if (!Equals(e.Device, Device))
+                return;
+
             LogWarning($"连接丢失: {e.Device.Name}, 错误: {e.ErrorMessage}");
             CleanupConnection($"连接丢失: {e.ErrorMessage}");
         }
@@ -764,6 +784,8 @@ namespace com.maui.devices
             {
                 _scanCts?.Cancel();
                 _scanCts?.Dispose();
+                // 结束仍在等待的 ConnectAsync（事件即将解绑，不会再有结果）
+                _connectionTcs?.TrySetResult(false);
 
                 if (Device != null && Connected)
                 {

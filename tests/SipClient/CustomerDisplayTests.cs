@@ -97,6 +97,10 @@ public class CustomerDisplayTests
         await run.App.Screen(s => s.Contains("welcomeShopLabel \"Tea House\""));
         await run.Call("customerDisplay.set", "{thanksSeconds:1, slideshow:{intervalSeconds:3}}");
 
+        // the user closes the window: the order opens it again
+        await run.App.Host.InvokeAsync(() => { var app = Microsoft.Maui.Controls.Application.Current!; app.CloseWindow(app.Windows[1]); return 0; });
+        await run.App.Screen(s => !s.Contains("顾客屏"));
+
         const string order = "orderSn:'A1', items:[{name:'Tea',count:2,price:3,amount:6}], receivable:6, member:{nameMasked:'Z**',level:'Gold'}";
         await run.Call("customerDisplay.snapshot", "{" + order + ", payQr:{methodId:'wx',content:'wx://1',amount:6}}");
         Assert.Contains("shop=Tea House order=A1 items=1 receivable=6 payState=unpaid member={\"nameMasked\":\"Z**\",\"level\":\"Gold\"} payQr=wx://1",

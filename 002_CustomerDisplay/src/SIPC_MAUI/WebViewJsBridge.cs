@@ -47,7 +47,7 @@ public sealed class WebViewJsBridge : IDisposable
     public bool AllowMessagesWithoutToken { get; set; } = false;
 
     /// <summary>
-    /// WebView 的地址匹配规则（可选）
+    /// WebView 的地址匹配规则（可选）：设置后只向该主机的页面注入桥
     /// </summary>
     public string AllowedHost { get; set; } = string.Empty;
 
@@ -82,6 +82,12 @@ public sealed class WebViewJsBridge : IDisposable
                 Log.Debug("[WebViewJsBridge] Navigated sender is not WebView");
                 return;
             }
+            if (!string.IsNullOrEmpty(AllowedHost) &&
+                !(Uri.TryCreate(e.Url, UriKind.Absolute, out var uri) && uri.Host.Equals(AllowedHost, StringComparison.OrdinalIgnoreCase)))
+            {
+                Log.Warning("[WebViewJsBridge] 非允许的页面，不注入桥: {Url}", e.Url);
+                return;
+            }
             await EnsureInjectedAsync(webView, e.Url);
         }
         catch (Exception ex)
@@ -111,7 +117,8 @@ public sealed class WebViewJsBridge : IDisposable
 
         e.Cancel = true;
         // 不要 async void，丢后台处理但要兜住异常
-        _ = HandleBridgeAsync(sender as WebView, uri);
+        _ = HandleBridgeAsync(sender as WebView, uri).ContinueWith(
+            t => Log.Error(t.Exception, "[WebViewJsBridge] Legacy bridge handling failed"), TaskContinuationOptions.OnlyOnFaulted);
     }
 
     private async Task EnsureInjectedAsync(WebView webView, string? url)

@@ -31,6 +31,7 @@ public partial class CustomerDisplayContentView : ContentView, ICustomerDisplayV
         webView.MessageReceived += OnMessageReceived;
 
         _bridge.AllowMessagesWithoutToken = true;
+        _bridge.AllowedHost = new Uri(DisplayBaseUrl).Host;
         _bridge.Attach(webView);
         _bridge.RegisterHandler(
             "customerDisplay.ready",

@@ -254,7 +254,7 @@ public sealed class CustomerDisplayService : IDisposable
         }
         finally
         {
-            _applyGate.Release();
+            if (!_disposed) _applyGate.Release();
         }
     }
 
@@ -377,7 +377,7 @@ public sealed class CustomerDisplayService : IDisposable
     /// <summary>启停状态机定时器：Thanks 倒计时结束后自动回落。</summary>
     private void EnsureTicker(bool needed)
     {
-        if (needed)
+        if (needed && !_disposed)
         {
             if (_ticker is not null) return;
             var cts = new CancellationTokenSource();

@@ -14,13 +14,15 @@ public class AppJsonSerializerOptions
         {
             if (_relaxedOptions == null)
             {
-                _relaxedOptions = new JsonSerializerOptions
+                // 先配好再发布：并发首次读取时不会拿到尚未添加解析器的实例
+                var options = new JsonSerializerOptions
                 {
                     PropertyNamingPolicy = null,
                     WriteIndented = false,
                     Encoder = JavaScriptEncoder.Create(System.Text.Unicode.UnicodeRanges.All)
                 };
-                _relaxedOptions.TypeInfoResolverChain.Add(AppJsonSerializerContext.Default);
+                options.TypeInfoResolverChain.Add(AppJsonSerializerContext.Default);
+                _relaxedOptions = options;
             }
             return _relaxedOptions;
         }

@@ -33,6 +33,7 @@ public partial class MainPage : ContentPage
         _webView.Navigating += OnWebViewNavigating;
         _webView.Navigated += OnWebViewNavigated;
 
+        _bridge.AllowedHost = new Uri(_targetUrl).Host;
         _bridge.Attach(_webView);
         _webView.MessageReceived += OnMessageReceived;
         _printQueue = new PrintQueueService(_webView, _jsonOptions);

@@ -696,10 +696,12 @@ public sealed class PrintQueueService : IDisposable
 
 			var json = JsonSerializer.Serialize(notification, _jsonOptions);
 
-			if (!_webReady)
+			// 还有缓冲的旧消息时也排到队尾，保持先后顺序
+			if (!_webReady || !_pendingWebMessages.IsEmpty)
 			{
-				Log.Information("[PrintQueue] Notify buffered (web not ready). job={JobId}, status={Status}, bufferedPending=unknown", job.JobId, status);
+				Log.Information("[PrintQueue] Notify buffered (web not ready or older messages pending). job={JobId}, status={Status}, bufferedPending=unknown", job.JobId, status);
 				_pendingWebMessages.Enqueue(json);
+				_ = FlushPendingWebMessagesAsync();
 				return;
 			}
 

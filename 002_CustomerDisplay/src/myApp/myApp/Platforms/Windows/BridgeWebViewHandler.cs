@@ -21,6 +21,11 @@ public class BridgeWebViewHandler : WebViewHandler
         webView.CoreWebView2Initialized += (s, args) =>
         {
             Serilog.Log.Information($"[BridgeWebViewHandler] CoreWebView2 Initialization Completed args.{args}");
+            if (webView.CoreWebView2 is null)
+            {
+                Serilog.Log.Error("[BridgeWebViewHandler] CoreWebView2 初始化失败，桥不可用");
+                return;
+            }
             webView.CoreWebView2.Settings.IsWebMessageEnabled = true;
             (VirtualView as BridgeWebView)?.SetNativeWebView(webView.CoreWebView2);
             webView.CoreWebView2.WebMessageReceived += (sender, message) =>

@@ -35,6 +35,7 @@ public sealed class CustomerDisplaySurface : ICustomerDisplaySurface
             return Task.FromResult(false);
         }
 
+        if (_window is not null && !app.Windows.Contains(_window)) _window = null; // 窗口已被用户或系统关闭：重新打开
         var open = _window is not null;
         _window ??= new Window(new ContentPage { Content = content }) { Title = "顾客屏" };
         (_window.X, _window.Y, _window.Width, _window.Height) = (target.X, target.Y, target.Width, target.Height);

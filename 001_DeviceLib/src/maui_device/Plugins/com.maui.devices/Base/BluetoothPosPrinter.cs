@@ -411,6 +411,10 @@ namespace com.maui.devices
 
         private async void OnDeviceDiscovered(object sender, DeviceEventArgs args)
         {
+            // 不在等待连接时，扫描结果来自共享适配器上其他实例的扫描，不响应
+            if (_connectionTcs?.Task.IsCompleted != false)
+                return;
+
             string deviceName = args.Device.Name ?? "Unknown";
 
             if (!string.IsNullOrWhiteSpace(_targetPrinter) && deviceName != _targetPrinter)
@@ -432,8 +436,9 @@ namespace com.maui.devices
 
         private async void OnDeviceConnected(object sender, DeviceEventArgs e)
         {
-            // 共享适配器上其他组件/实例连接的设备不是本打印机的目标，不接管
-            if (!string.IsNullOrWhiteSpace(_targetPrinter) && e.Device.Name != _targetPrinter)
+            // 只在本实例等待连接时接管，且只接管目标设备：共享适配器上其他组件/实例连接的设备与本打印机无关
+            if (_connectionTcs?.Task.IsCompleted != false ||
+                (!string.IsNullOrWhiteSpace(_targetPrinter) && e.Device.Name != _targetPrinter))
                 return;
 
             LogDebug($"已连接到设备: {e.Device.Name}");

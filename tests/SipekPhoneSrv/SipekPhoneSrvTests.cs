@@ -243,7 +243,7 @@ namespace Tests.SipekPhoneSrv
     {
         private static readonly HttpClient Http = new() { Timeout = Wait.Timeout };
         private static readonly string Config = Path.Combine(AppContext.BaseDirectory, "SipekPhoneSrv.exe.config");
-        private readonly string original = File.ReadAllText(Config);
+        private readonly string? original;
         private readonly int port;
         private readonly Process process;
         public readonly BlockingCollection<string> Out = new();
@@ -254,7 +254,11 @@ namespace Tests.SipekPhoneSrv
             var free = Listen();
             port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            if (!argument) File.WriteAllText(Config, original.Replace("\"5000\"", $"\"{port}\""));
+            if (!argument)
+            {
+                original = File.ReadAllText(Config);
+                File.WriteAllText(Config, original.Replace("\"5000\"", $"\"{port}\""));
+            }
             var info = new ProcessStartInfo("dotnet", argument ? ["SipekPhoneSrv.dll", $"{port}"] : [Path.Combine(AppContext.BaseDirectory, "SipekPhoneSrv.dll")])
             {
                 WorkingDirectory = argument ? AppContext.BaseDirectory : Path.GetTempPath(),
@@ -286,7 +290,7 @@ namespace Tests.SipekPhoneSrv
         public void Dispose()
         {
             if (!process.HasExited) process.Kill();
-            File.WriteAllText(Config, original);
+            if (original != null) File.WriteAllText(Config, original);
         }
 
         [DllImport("libc")]

@@ -1,5 +1,5 @@
 // 示例：按命令行(类别 主机 端口)创建打印机，连接并打印一行文字。
-// dotnet run --project 001_DeviceLib/example -- Network 127.0.0.1 9100
+// dotnet run --project DeviceLib/example -- Network 127.0.0.1 9100
 using System.Text;
 using com.maui.devices;
 using com.maui.devices.models;

@@ -2,7 +2,7 @@ using Windows.Foundation;
 
 namespace com.maui.devices
 {
-    public class PlatformClass1
+    public class DeviceHelper
     {
     }
 

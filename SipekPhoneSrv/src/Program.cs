@@ -80,7 +80,7 @@ namespace SipekPhoneSrv
            try
             {
                 if (args.Length < 1) return false;
-                iniParams.Port = Convert.ToInt32(args[0].ToString());
+                iniParams.Port = Convert.ToInt32(args[0]);
                 log.Debug($"Parameters loaded successfully");
                 return true;
                 

@@ -84,8 +84,7 @@ namespace SipekPhoneSrv
                     log.Trace("ManagerOnNotificationActivated: enter to invite");
                     SendCallback("answer", num, phone);
                     PrepareAndOpenUrl(AnswerURL, phone);
-                    var resultRegister = new SIPAPIResult { reguest = num };
-                    _CallAnswer(resultRegister);
+                    _CallAnswer(new SIPAPIResult { reguest = num });
                     log.Trace("ManagerOnNotificationActivated: exit from invite");
                     break;
 
@@ -93,8 +92,7 @@ namespace SipekPhoneSrv
                     log.Trace("ManagerOnNotificationActivated: enter to hangup");
                     SendCallback("hangup", num, phone);
                     OpenBrowser(HangupURL);
-                    var resultHangup = new SIPAPIResult { reguest = num };
-                    _CallBye(resultHangup);
+                    _CallBye(new SIPAPIResult { reguest = num });
                     log.Trace("ManagerOnNotificationActivated: exit from hangup");
                     break;
 
@@ -205,8 +203,7 @@ namespace SipekPhoneSrv
             log.Trace("ReInvite sendcallback");
             var num = value.Id();
 			SendCallback("answer", num, value.Phone());
-			var resultRegister = new SIPAPIResult { reguest = num };
-			_CallAnswer(resultRegister);
+			_CallAnswer(new SIPAPIResult { reguest = num });
 			log.Trace("ReInvite: exit from invite");
 		}
         
@@ -332,13 +329,13 @@ namespace SipekPhoneSrv
                 try
                 {
 
-                    var ap = result.reguest as InputParams;
+                    var inputParams = result.reguest as InputParams;
 
-                    callbackAddress = ap.HostCRM;
-                    callbackPort = string.IsNullOrEmpty(ap.PortCRM) ? 0 : Convert.ToInt32(ap.PortCRM);
-                    callbackPath = ap.PathCRM == null ? "" : ap.PathCRM;
+                    callbackAddress = inputParams.HostCRM;
+                    callbackPort = string.IsNullOrEmpty(inputParams.PortCRM) ? 0 : Convert.ToInt32(inputParams.PortCRM);
+                    callbackPath = inputParams.PathCRM == null ? "" : inputParams.PathCRM;
 
-                    con.Connect(ap.HostSIP, Convert.ToInt32(ap.PortSIP), ap.UserName, ap.Password, ap.IsNeedThreeStepAuth);
+                    con.Connect(inputParams.HostSIP, Convert.ToInt32(inputParams.PortSIP), inputParams.UserName, inputParams.Password, inputParams.IsNeedThreeStepAuth);
                 }
                 catch (Exception ex)
                 {

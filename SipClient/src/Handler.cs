@@ -37,8 +37,8 @@ namespace SipClient
                 return;
             }
 
-            var updateData = req?.data;
-            if (string.IsNullOrWhiteSpace(updateData))
+            var printData = req?.data;
+            if (string.IsNullOrWhiteSpace(printData))
             {
                 await _bridge.ReplyErrorByIdAsync(webView, request.Id ?? request.Method, "Print data is empty");
                 return;
@@ -51,7 +51,7 @@ namespace SipClient
                 return;
             }
 
-            byte[] dataBytes = Convert.FromBase64String(updateData);
+            byte[] dataBytes = Convert.FromBase64String(printData);
             await printer.PrintAsync(dataBytes);
 
             await _bridge.ReplyOkByIdAsync(webView, request.Id ?? request.Method, "Print job sent successfully");

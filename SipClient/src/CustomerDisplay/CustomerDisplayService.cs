@@ -22,7 +22,7 @@ public sealed class CustomerDisplayService : IDisposable
     private bool _shopShowPayInfoReceived;
 
     private CustomerDisplayState _state = CustomerDisplayState.Hidden;
-    private string _reason = "device-off";
+    private string _reason = CustomerDisplayReasons.DeviceOff;
     private DateTimeOffset _paidAt = DateTimeOffset.MinValue;
     private DateTimeOffset _lastActiveAt = DateTimeOffset.MinValue;
 
@@ -126,7 +126,7 @@ public sealed class CustomerDisplayService : IDisposable
             if (root.ValueKind != JsonValueKind.Object) return new { ok = false, error = "载荷无效" };
 
             if (TryReadBool(root, "enabled", out var enabled)) _options.Enabled = enabled;
-            if (TryReadString(root, "displayId", out var displayId)) _options.DisplayId = string.IsNullOrWhiteSpace(displayId) ? "auto" : displayId.Trim();
+            if (TryReadString(root, "displayId", out var displayId)) _options.DisplayId = string.IsNullOrWhiteSpace(displayId) ? CustomerDisplayOptions.DisplayAuto : displayId.Trim();
             if (TryReadInt(root, "idleDelaySeconds", out var idle)) _options.IdleDelaySeconds = Math.Clamp(idle, 0, 600);
             if (TryReadInt(root, "thanksSeconds", out var thanks)) _options.ThanksSeconds = Math.Clamp(thanks, 0, 60);
             if (TryReadBool(root, "showMember", out var showMember)) _options.ShowMember = showMember;
@@ -225,7 +225,7 @@ public sealed class CustomerDisplayService : IDisposable
                     if (!await ShowSurfaceAsync())
                     {
                         // 承载失败：回到隐藏，避免状态显示与实际不符。
-                        lock (_gate) { _state = CustomerDisplayState.Hidden; _reason = "no-display"; }
+                        lock (_gate) { _state = CustomerDisplayState.Hidden; _reason = CustomerDisplayReasons.NoDisplay; }
                         return;
                     }
                 }
@@ -265,26 +265,26 @@ public sealed class CustomerDisplayService : IDisposable
         lock (_gate)
         {
             if (!_options.EffectiveEnabled || _options.IsDisplayDisabled)
-                return (CustomerDisplayState.Hidden, "device-off");
+                return (CustomerDisplayState.Hidden, CustomerDisplayReasons.DeviceOff);
             if (!_surface.IsAvailable && !_options.EffectiveForceSecondary)
-                return (CustomerDisplayState.Hidden, "no-display");
+                return (CustomerDisplayState.Hidden, CustomerDisplayReasons.NoDisplay);
 
             var idleFallback = _options.SlideshowEnabled && _slideshowImages.Count > 0
                 ? CustomerDisplayState.Idle : CustomerDisplayState.Welcome;
 
             if (!_shopShowPayInfo)
-                return (idleFallback, "shop-payinfo-off");
+                return (idleFallback, CustomerDisplayReasons.ShopPayInfoOff);
 
-            if (_snapshot is null) return (idleFallback, "");
+            if (_snapshot is null) return (idleFallback, CustomerDisplayReasons.None);
 
             if (_paidSnapshot is not null && now - _paidAt < TimeSpan.FromSeconds(Math.Max(0, _options.ThanksSeconds)))
-                return (CustomerDisplayState.Thanks, "");
-            if (_snapshot.IsPaid) return (idleFallback, "");
-            if (_snapshot.HasItems) return (CustomerDisplayState.Order, "");
+                return (CustomerDisplayState.Thanks, CustomerDisplayReasons.None);
+            if (_snapshot.IsPaid) return (idleFallback, CustomerDisplayReasons.None);
+            if (_snapshot.HasItems) return (CustomerDisplayState.Order, CustomerDisplayReasons.None);
             if (now - _lastActiveAt < TimeSpan.FromSeconds(Math.Max(0, _options.IdleDelaySeconds)))
                 return _state is CustomerDisplayState.Thanks or CustomerDisplayState.Order
-                    ? (_state, "") : (idleFallback, "");
-            return (idleFallback, "");
+                    ? (_state, CustomerDisplayReasons.None) : (idleFallback, CustomerDisplayReasons.None);
+            return (idleFallback, CustomerDisplayReasons.None);
         }
     }
 

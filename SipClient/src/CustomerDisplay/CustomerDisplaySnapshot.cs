@@ -19,12 +19,12 @@ public sealed class CustomerDisplaySnapshot
     public decimal Receivable { get; init; }
     public CustomerDisplayMember? Member { get; init; }
     public IReadOnlyList<CustomerDisplayPayment> Payments { get; init; } = Array.Empty<CustomerDisplayPayment>();
-    public string PayState { get; init; } = "unpaid";      // unpaid / paying / paid
+    public string PayState { get; init; } = CustomerDisplayPayStates.Unpaid;      // unpaid / paying / paid
     public CustomerDisplayPayQr? PayQr { get; init; }
     public DateTimeOffset ReceivedAt { get; init; } = DateTimeOffset.Now;
 
     public bool HasItems => Items.Count > 0;
-    public bool IsPaid => string.Equals(PayState, "paid", StringComparison.OrdinalIgnoreCase);
+    public bool IsPaid => string.Equals(PayState, CustomerDisplayPayStates.Paid, StringComparison.OrdinalIgnoreCase);
 
     public static CustomerDisplaySnapshot? Parse(string json)
     {
@@ -117,8 +117,8 @@ public sealed class CustomerDisplaySnapshot
     }
 
     private static string NormalizePayState(string raw) =>
-        string.Equals(raw, "paid", StringComparison.OrdinalIgnoreCase) ? "paid"
-        : string.Equals(raw, "paying", StringComparison.OrdinalIgnoreCase) ? "paying" : "unpaid";
+        string.Equals(raw, CustomerDisplayPayStates.Paid, StringComparison.OrdinalIgnoreCase) ? CustomerDisplayPayStates.Paid
+        : string.Equals(raw, CustomerDisplayPayStates.Paying, StringComparison.OrdinalIgnoreCase) ? CustomerDisplayPayStates.Paying : CustomerDisplayPayStates.Unpaid;
 
     private static bool TryGetObjectArray(JsonElement obj, string name, out JsonElement array)
     {

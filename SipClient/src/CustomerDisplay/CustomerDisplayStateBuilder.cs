@@ -40,7 +40,7 @@ public static class CustomerDisplayStateBuilder
             writer.WriteBoolean("available", input.Available);
             writer.WriteBoolean("deviceEnabled", input.DeviceEnabled);
             writer.WriteBoolean("debugOverride", input.DebugOverride);
-            writer.WriteString("deviceDisplayId", input.DeviceDisplayId ?? "auto");
+            writer.WriteString("deviceDisplayId", input.DeviceDisplayId ?? CustomerDisplayOptions.DisplayAuto);
             writer.WriteBoolean("shopShowPayInfo", input.ShopShowPayInfo);
             writer.WriteBoolean("shopShowPayInfoReceived", input.ShopShowPayInfoReceived);
             writer.WriteBoolean("enabled", input.State != CustomerDisplayState.Hidden);

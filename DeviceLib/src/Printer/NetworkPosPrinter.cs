@@ -127,7 +127,7 @@ namespace com.maui.devices.printer
 
         public async Task<bool> ConnectAsync(Printer cfg, CancellationToken token = default)
         {
-            var cfgTmp = cfg ?? _config;
+            var effectiveCfg = cfg ?? _config;
             if (cfg != null)
             {
                 _config = cfg;
@@ -144,9 +144,9 @@ namespace com.maui.devices.printer
                 return true;
             }
 
-            if (!TryParseAddress(cfgTmp.Host, cfgTmp.Port))
+            if (!TryParseAddress(effectiveCfg.Host, effectiveCfg.Port))
             {
-                LogError($"无法解析地址: {cfgTmp.Host}:{cfgTmp.Port}");
+                LogError($"无法解析地址: {effectiveCfg.Host}:{effectiveCfg.Port}");
                 return false;
             }
 
